@@ -1,0 +1,16 @@
+/*
+ * Defines a building type whose PostMake override is empty and skips the base.
+ */
+using HarmonyLib;
+using RimWorld;
+using Verse;
+
+namespace CraftableMountains
+{
+    public class CraftableMountains_Building : Building
+    {
+        public override void PostMake()
+        {
+        }
+    }
+}
