@@ -13,6 +13,7 @@ using UnityEngine;
 using HarmonyLib;
 using System.Reflection;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CraftableMountains
 {
@@ -99,6 +100,12 @@ namespace CraftableMountains
         /// or the marker CraftableMountains.THICK_ROOF, which names no def. It is assigned in Init.
         /// </summary>
         public static Dictionary<string, string> placeholdersToStoneTerrains;
+
+        /// <summary>
+        /// Placements waiting for their frame to complete, keyed by placeholder def name; the frame
+        /// patch consumes them from the front.
+        /// </summary>
+        public static Dictionary<string, List<PendingBuildingData>> placeholdersToPendingData = new Dictionary<string, List<PendingBuildingData>>();
 
         public CraftableMountainsMod(ModContentPack mcp) : base(mcp)
         {

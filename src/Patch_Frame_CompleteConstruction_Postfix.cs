@@ -24,12 +24,12 @@ namespace CraftableMountains
             ThingDef entityDefToBuild = __instance.def.entityDefToBuild as ThingDef;
             if (entityDefToBuild != null)
             {
-                ThingDef stoneThingDef = null;
+                string stoneThingDef = null;
 
                 if (CraftableMountainsMod.placeholdersToStoneTerrains.TryGetValue(entityDefToBuild.defName, out stoneThingDef) && 
                     stoneThingDef!= null)
                 {
-                    D.Debug("Patch_Frame_CompleteConstruction_Postfix: completing " + entityDefToBuild.defName);
+                    DebugLog.Debug("Patch_Frame_CompleteConstruction_Postfix: completing " + entityDefToBuild.defName);
                     List<PendingBuildingData> dataList = null;
 
                     if (CraftableMountainsMod.placeholdersToPendingData.TryGetValue(entityDefToBuild.defName, out dataList) 
@@ -49,14 +49,14 @@ namespace CraftableMountains
                         {
                             if (SettingsHelper.LatestVersion.DebugOutput)
                             {
-                                D.Debug("Exception caught: ");
+                                DebugLog.Debug("Exception caught: ");
                                 Log.Error(e.Message);
                             }
 
                         }
 
 
-                        GenSpawn.Spawn(stoneThingDef, ppData.loc, ppData.map, WipeMode.FullRefund);
+                        GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed(stoneThingDef), ppData.loc, ppData.map, WipeMode.FullRefund);
                         ppData.map.areaManager.NoRoof[ppData.loc] = false;
                         ppData.map.roofGrid.SetRoof(ppData.loc, RoofDefOf.RoofRockThick);
                     }
