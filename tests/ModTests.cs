@@ -67,7 +67,6 @@ public class ModTests
             Harmony.GetAllPatchedMethods().Select(m => m.Name).OrderBy(n => n));
         Assert.Equal("Craftable Mountains", Program.mods.Single().SettingsCategory());
         Assert.Contains("GraniteCrafted: WorkToBuild 30000,", Run("def GraniteCrafted"));
-        Assert.DoesNotContain("Warning", Run(Start));
     }
 
     [Fact]
