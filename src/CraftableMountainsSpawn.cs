@@ -65,13 +65,12 @@ namespace CraftableMountains
                 }
                 catch (Exception e)
                 {
-                    // Failures are caught so spawning continues, and they are logged only with
-                    // debug output on.
+                    // Failures are caught so spawning continues, and they are logged.
                     if (SettingsHelper.LatestVersion.DebugOutput)
                     {
                         DebugLog.Debug("Exception caught: ");
-                        Log.Error(e.Message);
                     }
+                    Log.Error(e.Message);
                 }
             }
         }
@@ -95,17 +94,17 @@ namespace CraftableMountains
                     if (replacer != null)
                     {
                         __instance.SetTerrain(c, replacer);
-                    }
 
-                    DebugLog.Debug("Patch_TerrainGrid_SetTerrain_Postfix: spawned " + replacer.defName);
+                        DebugLog.Debug("Patch_TerrainGrid_SetTerrain_Postfix: spawned " + replacer.defName);
+                    }
                 }
                 catch (Exception e)
                 {
                     if (SettingsHelper.LatestVersion.DebugOutput)
                     {
                         DebugLog.Debug("Exception caught: ");
-                        Log.Error(e.Message);
                     }
+                    Log.Error(e.Message);
                 }
             }
         }

@@ -1,5 +1,5 @@
 /*
- * Defines a building type whose PostMake override is empty and skips the base.
+ * Defines a building type whose PostMake override only runs the base.
  */
 using HarmonyLib;
 using RimWorld;
@@ -11,6 +11,7 @@ namespace CraftableMountains
     {
         public override void PostMake()
         {
+            base.PostMake();
         }
     }
 }

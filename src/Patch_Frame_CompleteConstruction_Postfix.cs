@@ -40,8 +40,7 @@ namespace CraftableMountains
                         // even if the destruction below throws.
                         dataList.RemoveAt(0);
 
-                        // Failures here are swallowed so the stone still spawns, and they are
-                        // logged only when debug output is on.
+                        // Failures here are caught so the stone still spawns, and they are logged.
                         try{
                             Find.Selector.Deselect(ppData.thing);
                             ppData.thing.Destroy();
@@ -50,8 +49,8 @@ namespace CraftableMountains
                             if (SettingsHelper.LatestVersion.DebugOutput)
                             {
                                 DebugLog.Debug("Exception caught: ");
-                                Log.Error(e.Message);
                             }
+                            Log.Error(e.Message);
 
                         }
 
@@ -63,7 +62,10 @@ namespace CraftableMountains
                     else
                     {
                         Find.Selector.Deselect(__instance);
-                        __instance.Destroy(DestroyMode.Refund);
+                        if (!__instance.Destroyed)
+                        {
+                            __instance.Destroy(DestroyMode.Refund);
+                        }
                     }
                 }
             }

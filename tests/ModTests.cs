@@ -90,6 +90,8 @@ public class ModTests
             "cell (1, 1): things [Granite], terrain Granite_Rough, roof RoofRockThick, no-roof False, selected []",
             "cell (2, 1): things [Marble], terrain Marble_Rough, roof RoofRockThick, no-roof False, selected []", ""),
             Run("noroof 1 1", "place GraniteCrafted 1 1", "place MarbleCraftedB 2 1"));
+        // A placeholder is made as every building is, with its hit points.
+        Assert.Equal(500, ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("GraniteCrafted")).HitPoints);
     }
 
     [Fact]

@@ -41,9 +41,14 @@ namespace Verse
         public IntVec3 Position;
         public Map Map;
         public bool Destroyed;
+        public int HitPoints;
 
+        /// <summary>
+        /// A new thing starts at its def's MaxHitPoints.
+        /// </summary>
         public virtual void PostMake()
         {
+            HitPoints = (int)(def.statBases?.FirstOrDefault(s => s.stat.defName == "MaxHitPoints")?.value ?? 0f);
         }
 
         /// <summary>
