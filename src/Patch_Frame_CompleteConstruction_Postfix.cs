@@ -24,26 +24,22 @@ namespace CraftableMountains
             ThingDef entityDefToBuild = __instance.def.entityDefToBuild as ThingDef;
             if (entityDefToBuild != null)
             {
-                string stoneThingDef = null;
-
-                if (CraftableMountainsMod.placeholdersToStoneTerrains.TryGetValue(entityDefToBuild.defName, out stoneThingDef) && 
-                    stoneThingDef!= null)
+                if (CraftableMountainsMod.placeholdersToStoneTerrains.TryGetValue(entityDefToBuild.defName, out string stoneThingDefName) && 
+                    stoneThingDefName!= null)
                 {
                     DebugLog.Debug("Patch_Frame_CompleteConstruction_Postfix: completing " + entityDefToBuild.defName);
-                    List<PendingBuildingData> dataList = null;
-
-                    if (CraftableMountainsMod.placeholdersToPendingData.TryGetValue(entityDefToBuild.defName, out dataList) 
+                    if (CraftableMountainsMod.placeholdersToPendingData.TryGetValue(entityDefToBuild.defName, out List<PendingBuildingData> dataList) 
                         && dataList!= null && dataList.Count>0)
                     {
-                        PendingBuildingData ppData = dataList[0];
+                        PendingBuildingData pendingData = dataList[0];
                         // The record is removed before use, so each completion consumes one entry
                         // even if the destruction below throws.
                         dataList.RemoveAt(0);
 
                         // Failures here are caught so the stone still spawns, and they are logged.
                         try{
-                            Find.Selector.Deselect(ppData.thing);
-                            ppData.thing.Destroy();
+                            Find.Selector.Deselect(pendingData.thing);
+                            pendingData.thing.Destroy();
                         } catch (Exception e)
                         {
                             if (SettingsHelper.LatestVersion.DebugOutput)
@@ -55,9 +51,9 @@ namespace CraftableMountains
                         }
 
 
-                        GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed(stoneThingDef), ppData.loc, ppData.map, WipeMode.FullRefund);
-                        ppData.map.areaManager.NoRoof[ppData.loc] = false;
-                        ppData.map.roofGrid.SetRoof(ppData.loc, RoofDefOf.RoofRockThick);
+                        GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed(stoneThingDefName), pendingData.loc, pendingData.map, WipeMode.FullRefund);
+                        pendingData.map.areaManager.NoRoof[pendingData.loc] = false;
+                        pendingData.map.roofGrid.SetRoof(pendingData.loc, RoofDefOf.RoofRockThick);
                     }
                     else
                     {
